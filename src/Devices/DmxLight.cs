@@ -9,7 +9,6 @@ namespace SOLNOTEC.Devices {
 	public class DmxLight {
 		#region Properties
 		public int ID				{ get { return _id;				} }
-		public DmxFixture Fixture	{ get { return _fixture;		} }
 		public int Start			{ get { return _start;			} }
 		public int Channels			{ get { return _fixture == null ? 0 : _fixture.Channels;	} }
 
