@@ -13,22 +13,15 @@ namespace SOLNOTEC.SDK.Extension
 
     /// <summary>
     /// A list of up to <c>number</c> buttons on a panel, each with its text. The panel is a
-    /// device and is not driven here: the list keeps its buttons.
+    /// device and is not driven here, so what places the list on it is not kept: the list
+    /// keeps its buttons.
     /// </summary>
     public class CPLLCSDKExtensionUIButtonList
     {
-        protected readonly object parent;
-        protected readonly int coverType;
-        protected readonly int id;
-        protected readonly string item;
         protected readonly string[] texts;
 
         public CPLLCSDKExtensionUIButtonList(object parent, int coverType, int id, string item, int number)
         {
-            this.parent = parent;
-            this.coverType = coverType;
-            this.id = id;
-            this.item = item;
             texts = Enumerable.Repeat(string.Empty, number).ToArray();
         }
 
