@@ -53,7 +53,7 @@ namespace SOLNOTEC.BaseClass {
 
 		public override string ToString() {
 			// {0:d} is the short date in the current culture; the time of day is dropped.
-			return string.Format("{0:d}: {1}, high {2}, low {3}, precipitation {4}%", new object[] { date, conditions, high, low, precipChance });
+			return string.Format("{0:d}: {1}, high {2}, low {3}, precipitation {4}%", date, conditions, high, low, precipChance);
 		}
 	}
 }

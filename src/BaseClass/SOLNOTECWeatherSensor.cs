@@ -64,7 +64,7 @@ namespace SOLNOTEC.BaseClass {
 
 		public override string ToString() {
 			// " not present" is added after the kind only when isPresent is false.
-			return string.Format("{0} {1} ({2}){3}: temperature {4}, humidity {5}, value {6}, wet {7}", new object[] { id, name, kind, isPresent ? string.Empty : " not present", temperature, humidity, value, isWet });
+			return string.Format("{0} {1} ({2}){3}: temperature {4}, humidity {5}, value {6}, wet {7}", id, name, kind, isPresent ? string.Empty : " not present", temperature, humidity, value, isWet);
 		}
 	}
 }
