@@ -789,8 +789,6 @@ namespace SOLNOTEC.Devices {
 			// _sendLock keeps whole sends, callback included, in order. _lock is released before
 			// the callback so it may call back into this class.
 			lock (_sendLock) {
-				int s;
-				List<byte> data;
 				byte[] raw;
 				lock (_lock) {
 					if (!isSerial) {
@@ -803,8 +801,8 @@ namespace SOLNOTEC.Devices {
 						return;	// held back - the next fade step sends it all
 					}
 
-					data = new List<byte>();
-					for (s = 0; s < slots; s++) {
+					var data = new List<byte>();
+					for (var s = 0; s < slots; s++) {
 						// Only changed slots are sent, and each is marked sent before the callback
 						// runs.
 						if (_serialSent[s] != _slots[s]) {
@@ -828,8 +826,7 @@ namespace SOLNOTEC.Devices {
 					_serialReady = Math.Max(now, _serialReady) + (long)frame;
 				}
 
-				var callback = onSend;
-				callback?.Invoke(raw);
+				onSend?.Invoke(raw);
 			}
 		}
 
