@@ -557,14 +557,14 @@ namespace SOLNOTEC.Devices {
 		/// Sends the universe as it now stands - over the network, or through
 		/// <see cref="onSend"/> for serial - and starts the network keep-alive.
 		/// </summary>
-		private void sendState(bool frameStarted) {
-			if (!frameStarted) {
+		private void sendState(bool fadeStep) {
+			if (!fadeStep) {
 				// Skipped on fade ticks, which come every 40 ms.
 				onConsole?.Invoke($"sendState(U{Universe},{(isSerial ? "FB STRING DMX_EAMX" : $"{_endPoint}")})");
 			}
 			try {
 				if (isSerial) {
-					putSerial(frameStarted);
+					putSerial(fadeStep);
 					lock (_lock) {
 						_hasSent = true;
 					}
@@ -785,7 +785,7 @@ namespace SOLNOTEC.Devices {
 		/// analog sends.  While a fade runs, a step is held back until the previous send
 		/// has had time to go out at the baud rate.
 		/// </summary>
-		private void putSerial(bool frameStarted) {
+		private void putSerial(bool fadeStep) {
 			// _sendLock keeps whole sends, callback included, in order. _lock is released before
 			// the callback so it may call back into this class.
 			lock (_sendLock) {
@@ -797,7 +797,7 @@ namespace SOLNOTEC.Devices {
 
 					var now = _serialClock.ElapsedMilliseconds;
 					// Only fade ticks are held back. Direct changes always go out.
-					if (frameStarted && _fadeTimer != null && now < _serialReady) {
+					if (fadeStep && _fadeTimer != null && now < _serialReady) {
 						return;	// held back - the next fade step sends it all
 					}
 
