@@ -652,7 +652,7 @@ namespace SOLNOTEC.Devices {
 		/// </summary>
 		private byte[] buildSacn() {
 			// 126 bytes of headers and start code, plus 512 slots.
-			var packet = new byte[638];
+			var packet = new byte[126 + slots];
 			packet[1] = 0x10;									// root layer: preamble size
 			Array.Copy(sacnPreamble, 0, packet, 4, sacnPreamble.Length);
 
